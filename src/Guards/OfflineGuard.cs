@@ -1,0 +1,147 @@
+using CrimsonRaidGuard.Services;
+using CrimsonRaidGuard.Structs;
+using ProjectM.CastleBuilding;
+using ProjectM.Network;
+using Stunlock.Core;
+using Unity.Entities;
+using VAMP;
+using VAMP.Utilities;
+using static ProjectM.Network.SafeString;
+
+namespace CrimsonRaidGuard.Guards;
+
+/// <summary>
+/// Returns true when the castle counts as offline, meaning the hit should be blocked.
+/// </summary>
+public static class OfflineGuard
+{
+	/// <summary>
+	/// Holds one entry per attacker entity to throttle warnings. This file never removes entries.
+	/// </summary>
+	private static List<Warning> warnings = new List<Warning>();
+
+	public static bool Handle(Entity castleHeartEntity, Entity attacker)
+	{
+		if (!Settings.OfflineGuard.Value)
+		{
+			return false;
+		}
+		if (!castleHeartEntity.TryGetComponent<CastleHeart>(out var castleHeart))
+		{
+			return false;
+		}
+		// Castles whose heart is not connected get no offline protection.
+		if (!castleHeart.State.HasFlag(CastleHeartState.Connected))
+		{
+			return false;
+		}
+		if (!castleHeartEntity.TryGetComponent<ProjectM.UserOwner>(out var source))
+		{
+			return false;
+		}
+		if (!source.Owner._Entity.TryGetComponent<User>(out var target))
+		{
+			return false;
+		}
+		
+		if (OptOutService.IsOptedOut(target.PlatformId))
+		{
+			return false;
+		}
+		
+		// A clan entity that no longer exists is treated as no clan, so the ally loop is skipped.
+		var entity = Core.EntityManager.Exists(target.ClanEntity._Entity) ? target.ClanEntity._Entity : Entity.Null;
+
+		if (Settings.FactorAllies.Value && !entity.Equals(Entity.Null))
+		{
+			var buffer = target.ClanEntity._Entity.ReadBuffer<SyncToUserBuffer>();
+			var enumerator = buffer.GetEnumerator();
+			
+
+			// Any clanmate who is online without a safe logout, or who connected after server boot
+			// without one, lifts protection for the whole castle.
+			while (enumerator.MoveNext())
+			{
+				if (!enumerator.Current.UserEntity.TryGetComponent<User>(out var user))
+					continue;
+				
+				if (user.IsConnected && !SafeLogout.IsSafe(user.PlatformId))
+				{
+					return false;
+				}
+
+				DateTime user_time = DateTime.FromBinary(user.TimeLastConnected).ToLocalTime();
+				
+				if (Settings.SafeLogout.Value) 
+				{
+					if (user_time.CompareTo(Plugin.ServerBootTime) > 0 && !SafeLogout.IsSafe(user.PlatformId)) 
+					{
+						return false;
+					}
+				}
+				if (user.TimeLastConnected < Settings.MaxAllyCacheAge.Value)
+				{
+					return false;
+				}
+			}
+		}
+
+		if (target.IsConnected && !SafeLogout.IsSafe(target.PlatformId))
+		{
+			return false;
+		}
+
+		DateTime time = DateTime.FromBinary(target.TimeLastConnected).ToLocalTime();
+		bool valid = true;
+
+		// Once server restarts safe logout will not work so we must check first and run once (bool = true) else set as (bool = false)
+		if (Settings.SafeLogout.Value && time.CompareTo(Plugin.ServerBootTime) > 0) 
+		{
+			if (!SafeLogout.IsSafe(target.PlatformId))
+			{
+				valid = false;
+			}
+		}
+		else if (Settings.MaxAllyCacheAge.Value != -1)
+        {
+            // Example: with MaxAllyCacheAge 300, the owner must have been gone more than 300
+            // seconds. A value of -1 skips this wait.
+            if (time > DateTime.Now.AddSeconds(-Settings.MaxAllyCacheAge.Value))
+            {
+                valid = false;
+            }
+		}
+		// ExpireOfflineGuard is in minutes. Example: with 120, an owner gone over two hours loses
+		// protection. A value of -1 never expires.
+		if(Settings.ExpireOfflineGuard.Value != -1)
+		{
+			if(time < DateTime.Now.AddMinutes(-Settings.ExpireOfflineGuard.Value))
+			{
+				valid = false;
+			}
+		}
+		if(!valid)
+		{
+			return false;
+		}
+		if (attacker.Exists()){
+			if (!warnings.Any(x => x.entity == attacker)){
+				warnings.Add(new Warning(attacker));
+				ChatUtil.SystemSendUser(attacker.Read<User>(), $"<color=#def>[RaidGuard]</color> {target.CharacterName} is offline and cannot be raided.");
+			}
+			else
+			{
+				var warning = warnings.First(x => x.entity == attacker);
+
+				// Repeat hits by the same attacker re-send the warning at most once every 10
+				// seconds.
+				if ((DateTime.Now - warning.lastMessage).TotalSeconds > 10)
+				{
+					ChatUtil.SystemSendUser(attacker.Read<User>(), $"<color=#def>[RaidGuard]</color> {target.CharacterName} is offline and cannot be raided.");
+					warning.lastMessage = DateTime.Now;
+				}
+			}
+		}
+		return true;
+	}
+}

@@ -1,0 +1,62 @@
+using CrimsonRaidGuard.Services;
+using CrimsonRaidGuard.Structs;
+using HarmonyLib;
+using ProjectM;
+using ProjectM.Network;
+using Stunlock.Core;
+using Unity.Collections;
+using VAMP;
+using VAMP.Data;
+using VAMP.Utilities;
+
+namespace CrimsonRaidGuard.Patches;
+
+[HarmonyPatch]
+static class BuffPatch
+{
+    /// <summary>
+    /// Reads the buffs queued for spawning before the system handles them.
+    /// </summary>
+    [HarmonyPatch(typeof(BuffSystem_Spawn_Server), nameof(BuffSystem_Spawn_Server.OnUpdate))]
+    public static void Prefix(BuffSystem_Spawn_Server __instance)
+    {
+        if (!Core.hasInitialized) return;
+        if (!Settings.SafeLogout.Value) return;
+        // Temp allocations are released by Unity at the end of the frame.
+        var entities = __instance.EntityQueries[0].ToEntityArray(Allocator.Temp);
+        var buffs = __instance.EntityQueries[0].ToComponentDataArray < Buff>(Allocator.Temp);
+        try
+        {
+            for (int i = 0; i < entities.Length; i++)
+            {
+                if (!entities[i].Has<PrefabGUID>()) continue;
+
+                PrefabGUID prefab = entities[i].Read<PrefabGUID>();
+                // Getting inside a coffin starts the safe-logout countdown. Buffs whose target is
+                // not a player character are ignored.
+                if (prefab == Prefabs.AB_Interact_GetInside_Travel_Base)
+                {
+                    if(entities[i].TryGetComponent(out Buff buff) 
+                       && buff.Target.TryGetComponent(out PlayerCharacter player))
+                    {
+                        SafeLogout.Start(player.UserEntity.Read<User>().PlatformId);
+                    }
+                }
+                // Leaving the coffin stops the countdown and removes any protection that was
+                // already granted.
+                if (prefab == Prefabs.AB_ExitCoffin_Travel_Phase_Base)
+                {
+                    if(entities[i].TryGetComponent(out SpellTarget spellTarget)
+                       && entities[i].TryGetComponent(out Buff buff)
+                        && buff.Target.TryGetComponent(out PlayerCharacter player))
+                    {
+                        SafeLogout.Stop(player.UserEntity.Read<User>().PlatformId);
+                    }
+                }
+            }
+        }
+        catch
+        {
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using Unity.Entities;
+using VAMP.Utilities;
+using ProjectM;
+using System;
+using System.Collections.Generic;
+using VAMP;
+using System.Linq;
+using ProjectM.Network;
+using ProjectM.CastleBuilding.Systems;
+using static CrimsonRaidGuard.Services.RaidService;
+
+namespace CrimsonRaidGuard.Services
+{
+    internal class GolemService
+    {
+        /// <summary>
+        /// Holds one entry per golem entity.
+        /// </summary>
+        public static List<GolemTrack> TempProtectedGolems = [];
+        public static void ProtectGolem(Entity entity, Entity heartOwner, int length)
+        {
+            // Calling again for a golem already tracked resets its deadline to now plus length
+            // instead of adding time. Example: length 15 at 12:00:00 gives 12:00:15, and a hit at
+            // 12:00:10 moves it to 12:00:25.
+            GolemTrack golemTrackStruct = TempProtectedGolems.FirstOrDefault(x => x.entity == entity);
+            if (golemTrackStruct == null)
+            {
+                golemTrackStruct = new();
+                golemTrackStruct.entity = entity;
+                golemTrackStruct.protectionUntil = DateTime.Now.AddSeconds(length);
+                // Defenders are captured only on first protection. Later calls keep this list.
+                golemTrackStruct.defenders = GetEntities(heartOwner);
+                TempProtectedGolems.Add(golemTrackStruct);
+            }
+            else
+            {
+                golemTrackStruct.protectionUntil = DateTime.Now.AddSeconds(length);
+            }
+        }
+
+        /// <summary>
+        /// Returns true only while the deadline is in the future and the attacker is not among the
+        /// captured defenders.
+        /// </summary>
+        public static bool IsProtected(Entity entity, Entity attacker)
+        {
+            GolemTrack golemTrackStruct = TempProtectedGolems.FirstOrDefault(x => x.entity == entity);
+            if (golemTrackStruct != null)
+            {
+                if (golemTrackStruct.protectionUntil.CompareTo(DateTime.Now) > 0)
+                {
+                    if (golemTrackStruct.defenders.Contains(attacker))
+                    {
+                        return false;
+                    }
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
+
+    public class GolemTrack
+    {
+        public Entity entity;
+        public DateTime protectionUntil;
+        public List<Entity> defenders;
+    }
+}
