@@ -72,7 +72,8 @@ namespace CrimsonRaidGuard
             // Loaded is never subscribed, so Database stays null.
             if (!Settings.InitConfig()) return;
 
-            _harmony = Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly());
+            _harmony = new Harmony(MyPluginInfo.PLUGIN_GUID);
+            _harmony.PatchAll(Assembly.GetExecutingAssembly());
 
             CommandRegistry.RegisterCommandType(typeof(RaidCommands));
             if (ToggleOptOut.Value)
@@ -108,7 +109,7 @@ namespace CrimsonRaidGuard
         public override bool Unload()
         {
             Config.Clear();
-            _harmony.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
             return true;
         }
     }

@@ -5,7 +5,6 @@ using ProjectM;
 using ProjectM.CastleBuilding;
 using ProjectM.Network;
 using Unity.Entities;
-using Unity.Mathematics;
 using UnityEngine;
 using VAMP.Services;
 using VAMP.Utilities;

@@ -4,7 +4,6 @@ using ProjectM;
 using ProjectM.CastleBuilding;
 using ProjectM.Network;
 using ProjectM.Scripting;
-using ProjectM.Shared.WarEvents;
 using Stunlock.Core;
 using Unity.Entities;
 using VAMP;

@@ -6,7 +6,6 @@ using Stunlock.Core;
 using Unity.Entities;
 using VAMP;
 using VAMP.Utilities;
-using static ProjectM.Network.SafeString;
 
 namespace CrimsonRaidGuard.Guards;
 
@@ -79,7 +78,7 @@ public static class OfflineGuard
 						return false;
 					}
 				}
-				if (user.TimeLastConnected < Settings.MaxAllyCacheAge.Value)
+				if (Settings.MaxAllyCacheAge.Value != -1 && user_time > DateTime.Now.AddSeconds(-Settings.MaxAllyCacheAge.Value))
 				{
 					return false;
 				}

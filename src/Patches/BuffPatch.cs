@@ -2,6 +2,7 @@ using CrimsonRaidGuard.Services;
 using CrimsonRaidGuard.Structs;
 using HarmonyLib;
 using ProjectM;
+using ProjectM.CastleBuilding;
 using ProjectM.Network;
 using Stunlock.Core;
 using Unity.Collections;
@@ -21,7 +22,6 @@ static class BuffPatch
     public static void Prefix(BuffSystem_Spawn_Server __instance)
     {
         if (!Core.hasInitialized) return;
-        if (!Settings.SafeLogout.Value) return;
         // Temp allocations are released by Unity at the end of the frame.
         var entities = __instance.EntityQueries[0].ToEntityArray(Allocator.Temp);
         var buffs = __instance.EntityQueries[0].ToComponentDataArray < Buff>(Allocator.Temp);
@@ -32,6 +32,16 @@ static class BuffPatch
                 if (!entities[i].Has<PrefabGUID>()) continue;
 
                 PrefabGUID prefab = entities[i].Read<PrefabGUID>();
+                // Entering a siege golem protects it from everyone but the clan of the castle it
+                // stands on, or its own user's clan off any castle.
+                if (prefab == Prefabs.AB_Shapeshift_Golem_T02_Buff && Settings.GolemGuard.Value
+                    && entities[i].TryGetComponent(out Buff golemBuff) && golemBuff.Target.TryGetComponent(out PlayerCharacter golem))
+                {
+                    var defender = EntityUtil.IsInBase(golemBuff.Target, out var territory, out _, false)
+                        ? territory.Read<CastleTerritory>().CastleHeart.Read<UserOwner>().Owner._Entity : golem.UserEntity;
+                    GolemService.ProtectGolem(entities[i], defender, Settings.GolemEntryProtection.Value);
+                }
+                if (!Settings.SafeLogout.Value) continue;
                 // Getting inside a coffin starts the safe-logout countdown. Buffs whose target is
                 // not a player character are ignored.
                 if (prefab == Prefabs.AB_Interact_GetInside_Travel_Base)

@@ -335,9 +335,9 @@ internal static class StatChangeSystemPatch
         {
             if (isThirdParty)
             {
-                // The last argument is true only when AutoKillOutsiders is on and the Health read
-                // from the user entity is 10 or less.
-                if (sourceCharacter.UserEntity.Has<Health>() && sourceCharacter.UserEntity.Read<Health>().Value <= 10 && Settings.AutoKillOutsiders.Value)
+                // The last argument is true only when AutoKillOutsiders is on and the source
+                // character's Health is 10 or less.
+                if (sourceCharacter.UserEntity.Read<User>().LocalCharacter._Entity.Has<Health>() && sourceCharacter.UserEntity.Read<User>().LocalCharacter._Entity.Read<Health>().Value <= 10 && Settings.AutoKillOutsiders.Value)
                 {
                     RaidService.ApplyDebuff(sourceCharacter.UserEntity.Read<User>().LocalCharacter._Entity,
                         sourceCharacter.UserEntity, true,

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using VAMP;
 using System.Linq;
 using ProjectM.Network;
-using ProjectM.CastleBuilding.Systems;
 using static CrimsonRaidGuard.Services.RaidService;
 
 namespace CrimsonRaidGuard.Services

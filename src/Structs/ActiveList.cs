@@ -2,8 +2,6 @@ using ProjectM;
 using Unity.Entities;
 using VAMP.Utilities;
 using VAMP;
-using VAMP.Systems;
-using ProjectM.CastleBuilding.Systems;
 using ProjectM.CastleBuilding;
 using VAMP.Data;
 using System.Collections.Generic;

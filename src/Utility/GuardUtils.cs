@@ -4,12 +4,9 @@ using Unity.Entities;
 using VAMP.Data;
 using VAMP.Utilities;
 using VAMP;
-using VAMP.Systems;
-using ProjectM.CastleBuilding.Systems;
 using CrimsonRaidGuard.Services;
 using ProjectM;
 using static CrimsonRaidGuard.Structs.Settings;
-using ProjectM.Gameplay.Scripting;
 using ProjectM.Gameplay.Systems;
 
 namespace CrimsonRaidGuard.Utility
