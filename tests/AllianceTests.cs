@@ -1,0 +1,137 @@
+using Xunit;
+
+namespace CrimsonRaidGuard.Tests;
+
+/// <summary>Jobs 18 to 20: the alliance rules, the downed hook and the raid log.</summary>
+public class AllianceTests
+{
+    private const string Alliance = "CrimsonAlliance";
+
+    private static string[] Hits(string output, string name) =>
+        output.Split('\n').Where(l => l.StartsWith(name + " hits")).Select(l => l.Substring(l.IndexOf("health"))).ToArray();
+
+    [Fact]
+    public void FriendlyFire_BetweenAlliedClans_PerWorldAndRaidSetting()
+    {
+        const string actions = """
+            join Al red
+            join Bo blue
+            join Cy green
+            castle Al north
+            ally red green
+            hit Cy Al 1
+            hit Bo Al 1
+            move Al north
+            move Cy north
+            move Bo north
+            golem Bo
+            hitwall Bo Al 100
+            wait 1.1
+            say Cy .raid members
+            hit Cy Al 1
+            """;
+        var server = new Server();
+        server.Start("[Alliance]\nFriendlyFireWorld = false\n", Alliance);
+        server.Send(actions);
+        var output = server.Stop();
+        Assert.Contains("[Info   :CrimsonAlliance] OverrideFriendlyFire called", output);
+        Assert.Contains("[Alliance]", File.ReadAllText(server.ConfigFile));
+        Assert.Contains("reply to Cy: Your raid team is Al, Cy.", output);
+        Assert.Equal(new[] { "health 100 -> 100", "health 99 -> 98" }, Hits(output, "Cy"));
+        Assert.Equal(new[] { "health 100 -> 99" }, Hits(output, "Bo").Take(1));
+        Assert.Single(output.Split("to Cy: <color=#def>[Alliance]</color> You cannot attack a member of your alliance.").Skip(1));
+
+        output = Server.Run(actions, "[Alliance]\nFriendlyFireRaid = false\n", Alliance);
+        Assert.Equal(new[] { "health 100 -> 99", "health 98 -> 98" }, Hits(output, "Cy"));
+    }
+
+    [Fact]
+    public void GolemBreach_OfTheOwnOrAnAlliedClansCastle_IsBlocked()
+    {
+        var output = Server.Run("""
+            join Al red
+            join Mo red
+            join Cy green
+            join Bo blue
+            castle Al north
+            ally red green
+            golem Mo
+            golem Cy
+            golem Bo
+            hitwall Mo Al 10
+            hitwall Cy Al 10
+            hitwall Bo Al 10
+            """, "", Alliance);
+        Assert.Equal(new[] { "health 100 -> 100", "health 100 -> 100", "health 100 -> 90" },
+            output.Split('\n').Where(l => l.Contains(" hits for ")).Select(l => l.Substring(l.IndexOf("health"))));
+    }
+
+    [Fact]
+    public void AssistLimit_RefusesAlliesBeyondIt_AndClanPriorityReplacesAnAlly()
+    {
+        const string actions = """
+            join Al red
+            join Bo blue
+            join Cy green
+            join Dee green
+            castle Al north
+            ally red green
+            move Al north
+            move Bo north
+            golem Bo
+            hitwall Bo Al 100
+            move Cy north
+            wait 1.1
+            move Dee north
+            join Mo red
+            move Mo north
+            wait 1.1
+            say Al .raid members
+            """;
+        const string cfg = "[Alliance]\nLimitAssists = true\nAllianceAssists = 2\n";
+        var output = Server.Run(actions, cfg, Alliance);
+        Assert.Contains("reply to Al: Your raid team is Al, Cy.", output);
+        Assert.Contains("to Dee: <color=#def>[RaidGuard]</color> You are intruding", output);
+        Assert.Contains("to Mo: <color=#def>[RaidGuard]</color> You are intruding", output);
+
+        output = Server.Run(actions, cfg + "LockClanPriority = true\n", Alliance);
+        Assert.Contains("reply to Al: Your raid team is Al, Mo.", output);
+        Assert.DoesNotContain("to Mo: <color=#def>[RaidGuard]</color> You are intruding", output);
+    }
+
+    [Fact]
+    public void Downed_LosesOnlyTheSilverBuff()
+    {
+        var output = Server.Run("""
+            join Al red
+            join Bo blue
+            buff Al 853298599
+            buff Bo 1031
+            down Al
+            down Bo
+            status Al
+            status Bo
+            """, "", Alliance);
+        Assert.Contains("Al: health 100, online, at field, buffs: none", output);
+        Assert.Contains("Bo: health 100, online, at field, buffs: Debuff_Burn", output);
+    }
+
+    [Fact]
+    public void RaidLog_GoesToTheLoggingPluginsRecordWhenLoaded()
+    {
+        const string breach = "join Al red\njoin Bo blue\ncastle Al north\nmove Bo north\ngolem Bo\nhitwall Bo Al 100";
+        var server = new Server();
+        server.Start("", "CrimsonLog");
+        server.Send(breach);
+        server.Stop();
+        var record = File.ReadAllText(Path.Combine(server.Dir, "CrimsonLog", "RaidGuard", "raids.log"));
+        Assert.Contains("Raid started on Al's castle by Bo.", record);
+        Assert.DoesNotContain("Raid started", File.ReadAllText(Path.Combine(server.Dir, "BepInEx", "LogOutput.log")));
+
+        server = new Server();
+        server.Start();
+        server.Send(breach);
+        server.Stop();
+        Assert.Contains("Raid started on Al's castle by Bo.", File.ReadAllText(Path.Combine(server.Dir, "BepInEx", "LogOutput.log")));
+    }
+}
