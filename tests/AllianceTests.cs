@@ -7,9 +7,6 @@ public class AllianceTests
 {
     private const string Alliance = "CrimsonAlliance";
 
-    private static string[] Hits(string output, string name) =>
-        output.Split('\n').Where(l => l.StartsWith(name + " hits")).Select(l => l.Substring(l.IndexOf("health"))).ToArray();
-
     [Fact]
     public void FriendlyFire_BetweenAlliedClans_PerWorldAndRaidSetting()
     {
@@ -37,12 +34,12 @@ public class AllianceTests
         Assert.Contains("[Info   :CrimsonAlliance] OverrideFriendlyFire called", output);
         Assert.Contains("[Alliance]", File.ReadAllText(server.ConfigFile));
         Assert.Contains("reply to Cy: Your raid team is Al, Cy.", output);
-        Assert.Equal(new[] { "health 100 -> 100", "health 99 -> 98" }, Hits(output, "Cy"));
-        Assert.Equal(new[] { "health 100 -> 99" }, Hits(output, "Bo").Take(1));
+        Assert.Equal(new[] { "health 100 -> 100", "health 99 -> 98" }, Server.Hits(output, "Cy"));
+        Assert.Equal(new[] { "health 100 -> 99" }, Server.Hits(output, "Bo").Take(1));
         Assert.Single(output.Split("to Cy: <color=#def>[Alliance]</color> You cannot attack a member of your alliance.").Skip(1));
 
         output = Server.Run(actions, "[Alliance]\nFriendlyFireRaid = false\n", Alliance);
-        Assert.Equal(new[] { "health 100 -> 99", "health 98 -> 98" }, Hits(output, "Cy"));
+        Assert.Equal(new[] { "health 100 -> 99", "health 98 -> 98" }, Server.Hits(output, "Cy"));
     }
 
     [Fact]
@@ -62,8 +59,7 @@ public class AllianceTests
             hitwall Cy Al 10
             hitwall Bo Al 10
             """, "", Alliance);
-        Assert.Equal(new[] { "health 100 -> 100", "health 100 -> 100", "health 100 -> 90" },
-            output.Split('\n').Where(l => l.Contains(" hits for ")).Select(l => l.Substring(l.IndexOf("health"))));
+        Assert.Equal(new[] { "health 100 -> 100", "health 100 -> 100", "health 100 -> 90" }, Server.Hits(output, ""));
     }
 
     [Fact]

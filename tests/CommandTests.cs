@@ -29,8 +29,7 @@ public class CommandTests
         var output = server.Stop();
         Assert.Contains("reply to Bo: CrimsonRaidGuard has been disabled.", output);
         Assert.Contains("reply to Bo: CrimsonRaidGuard has been enabled.", output);
-        var hits = output.Split('\n').Where(l => l.StartsWith("Bo hits")).ToList();
-        Assert.Equal(new[] { "Bo hits for 10: health 100 -> 100", "Bo hits for 10: health 100 -> 90", "Bo hits for 10: health 90 -> 90" }, hits);
+        Assert.Equal(new[] { "health 100 -> 100", "health 100 -> 90", "health 90 -> 90" }, Server.Hits(output, "Bo"));
         Assert.Contains("reply to Cy: [denied]", output);
     }
 

@@ -7,9 +7,6 @@ public class GolemTests
 {
     private const string Cfg = "[ThirdParty]\nBlockThirdPartyDamage = false\n[GolemGuard]\nGolemEntryProtection = 1\nGolemHitAttackProtection = 1\nGolemHitBreachedProtection = 1\n";
 
-    private static string[] Hits(string output, string name) =>
-        output.Split('\n').Where(l => l.StartsWith(name + " hits")).Select(l => l.Substring(l.IndexOf("health"))).ToArray();
-
     [Fact]
     public void Golem_ShieldedOnEntry_PerHitOfACastle_AndInARaid()
     {
@@ -37,8 +34,8 @@ public class GolemTests
             hit Cy Bo 1
             """, Cfg);
         Assert.Equal(new[] { "health 100 -> 100", "health 99 -> 98", "health 98 -> 98", "health 97 -> 96", "health 96 -> 96", "health 96 -> 95" },
-            Hits(output, "Cy"));
-        Assert.Equal(new[] { "health 100 -> 99", "health 98 -> 97" }, Hits(output, "Al"));
+            Server.Hits(output, "Cy"));
+        Assert.Equal(new[] { "health 100 -> 99", "health 98 -> 97" }, Server.Hits(output, "Al"));
         Assert.Equal(4, output.Split("to Cy: Third partying is not allowed!").Length - 1);
     }
 
@@ -61,11 +58,11 @@ public class GolemTests
             hit Cy Bo 1
             """;
         var output = Server.Run(actions, Cfg);
-        Assert.Equal(new[] { "health 100 -> 100" }, Hits(output, "Al"));
-        Assert.Equal(new[] { "health 100 -> 99" }, Hits(output, "Cy"));
+        Assert.Equal(new[] { "health 100 -> 100" }, Server.Hits(output, "Al"));
+        Assert.Equal(new[] { "health 100 -> 99" }, Server.Hits(output, "Cy"));
 
         output = Server.Run(actions.Replace("wait 1.1\nhitwall", "hit Cy Bo 1\nhitwall"), Cfg + "GolemGuard = false\n");
-        Assert.Equal(new[] { "health 100 -> 99", "health 98 -> 97" }, Hits(output, "Cy"));
+        Assert.Equal(new[] { "health 100 -> 99", "health 98 -> 97" }, Server.Hits(output, "Cy"));
         Assert.DoesNotContain("Third partying", output);
     }
 }

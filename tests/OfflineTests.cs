@@ -12,9 +12,6 @@ public class OfflineTests
         golem Bo
         """;
 
-    private static string[] Hits(string output) =>
-        output.Split('\n').Where(l => l.StartsWith("Bo") && l.Contains(" hits for ")).Select(l => l.Substring(l.IndexOf("health"))).ToArray();
-
     [Fact]
     public void SafeStatus_TellsTheCallersState()
     {
@@ -43,7 +40,7 @@ public class OfflineTests
             hitwall Bo Al 10
             barrel Bo Al
             """, "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = 1\n");
-        Assert.Equal(new[] { "health 100 -> 90", "health 90 -> 80", "health 80 -> 80", "health 80 -> 80" }, Hits(output));
+        Assert.Equal(new[] { "health 100 -> 90", "health 90 -> 80", "health 80 -> 80", "health 80 -> 80" }, Server.Hits(output, "Bo"));
         Assert.Single(output.Split("to Bo: <color=#def>[RaidGuard]</color> Al is offline and cannot be raided.").Skip(1));
     }
 
@@ -66,10 +63,10 @@ public class OfflineTests
             wait 1.1
             hitwall Bo Al 10
             """, "[OfflineGuard]\nOfflineGuard = true\nFactorClanMembers = true\nTimeToVerifyOffline = 1\n[OptOut]\nToggleOptOut = true\n");
-        Assert.Equal(new[] { "health 100 -> 90", "health 90 -> 80", "health 80 -> 80", "health 80 -> 70" }, Hits(output));
+        Assert.Equal(new[] { "health 100 -> 90", "health 90 -> 80", "health 80 -> 80", "health 80 -> 70" }, Server.Hits(output, "Bo"));
 
         output = Server.Run(Castle + "\nleave Al\nhitwall Bo Al 10", "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = -1\nExpireOfflineGuard = 0\n");
-        Assert.Equal(new[] { "health 100 -> 90" }, Hits(output));
+        Assert.Equal(new[] { "health 100 -> 90" }, Server.Hits(output, "Bo"));
     }
 
     [Fact]
@@ -85,7 +82,7 @@ public class OfflineTests
             hitwall Bo Al 10
             barrel Bob Al
             """, "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = 1\n");
-        Assert.Equal(new[] { "health 100 -> 0, destroyed", "health 100 -> 100", "health 100 -> 0, destroyed" }, Hits(output));
+        Assert.Equal(new[] { "health 100 -> 0, destroyed", "health 100 -> 100", "health 100 -> 0, destroyed" }, Server.Hits(output, "Bo"));
     }
 
     private const string SafeCfg = "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = {0}\n[OptOut]\nSafeLogout = true\nTimeUntilSafe = 1\nAFKCancel = 1\n";
@@ -111,10 +108,10 @@ public class OfflineTests
         Assert.Equal(2, output.Split("to Al: Offline protection is now active.").Length - 1);
         Assert.Contains("to Al: You have lost offline protection for being AFK in coffin.", output);
         Assert.Equal(2, output.Split("reply to Al: You are not in a coffin.").Length - 1);
-        Assert.Equal(new[] { "health 100 -> 100" }, Hits(output));
+        Assert.Equal(new[] { "health 100 -> 100" }, Server.Hits(output, "Bo"));
 
         // Logged in since the start and gone without a safe logout: no guard, even with no wait.
         output = Server.Run(Castle + "\nleave Al\nhitwall Bo Al 10", string.Format(SafeCfg, -1));
-        Assert.Equal(new[] { "health 100 -> 90" }, Hits(output));
+        Assert.Equal(new[] { "health 100 -> 90" }, Server.Hits(output, "Bo"));
     }
 }

@@ -66,6 +66,10 @@ public sealed class Server
         return Output;
     }
 
+    /// <summary>The health changes of the hits by the players whose names start so, in order.</summary>
+    public static string[] Hits(string output, string name) =>
+        output.Split('\n').Where(l => l.StartsWith(name) && l.Contains(" hits for ")).Select(l => l.Substring(l.IndexOf("health"))).ToArray();
+
     private static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);

@@ -15,13 +15,11 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
@@ -30,14 +28,7 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     public class PluginInfo

@@ -43,7 +43,7 @@ namespace Stunlock.Network
         public int Value;
     }
 
-    public enum ConnectionStatusChangeReason { Unknown, IncorrectPassword, UserDisconnected }
+    public enum ConnectionStatusChangeReason { UserDisconnected }
 }
 
 namespace ProjectM.Network
@@ -120,10 +120,7 @@ namespace ProjectM
     }
 
     /// <summary>Carried by non-player units; players have none.</summary>
-    public struct UnitLevel
-    {
-        public int Level;
-    }
+    public struct UnitLevel { }
 
     /// <summary>Where an entity stands: a named place of the stand-in world.</summary>
     public struct Location
@@ -262,7 +259,7 @@ namespace ProjectM
 
 namespace ProjectM.Gameplay.Systems
 {
-    public enum StatType { Health, Power }
+    public enum StatType { Health }
 
     public struct StatChangeEvent
     {

@@ -45,8 +45,6 @@ namespace Unity.Entities
             return (T)value;
         }
 
-        public void AddComponentData<T>(Entity entity, T value) => SetComponentData(entity, value);
-
         public void SetComponentData<T>(Entity entity, T value)
         {
             if (!entities.TryGetValue(entity.Index, out var c)) throw new ArgumentException($"{entity} does not exist");
