@@ -57,8 +57,9 @@ public static class OfflineGuard
 			var enumerator = buffer.GetEnumerator();
 			
 
-			// Any clanmate who is online without a safe logout, or who connected after server boot
-			// without one, lifts protection for the whole castle.
+			// Any clanmate who is online without a safe logout, who connected after server boot
+			// without one, or who logged off less than TimeToVerifyOffline seconds ago, lifts
+			// protection for the whole castle.
 			while (enumerator.MoveNext())
 			{
 				if (!enumerator.Current.UserEntity.TryGetComponent<User>(out var user))
