@@ -20,7 +20,7 @@ public class OfflineTests
             say Al .raid safe
             coffin Al
             say Al .raid safestatus
-            wait 1.1
+            wait 1.3
             say Al .raid safe
             """, "[OfflineGuard]\nOfflineGuard = true\n[OptOut]\nSafeLogout = true\nTimeUntilSafe = 1\nAFKCancel = 0\n");
         Assert.Contains("reply to Al: You are not in a coffin. Offline protection is not active.", output);
@@ -93,14 +93,14 @@ public class OfflineTests
         var output = Server.Run(Castle + """
 
             coffin Al
-            wait 2.2
+            wait 2.5
             say Al .raid safe
             coffin Al
             uncoffin Al
             wait 1.1
             say Al .raid safe
             coffin Al
-            wait 1.1
+            wait 1.3
             leave Al
             hitwall Bo Al 10
             """, string.Format(SafeCfg, 100));
