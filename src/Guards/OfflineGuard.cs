@@ -58,8 +58,8 @@ public static class OfflineGuard
 			
 
 			// Any clanmate who is online without a safe logout, who connected after server boot
-			// without one, or who logged off less than TimeToVerifyOffline seconds ago, lifts
-			// protection for the whole castle.
+			// without one, or (without SafeLogout) who logged off less than TimeToVerifyOffline
+			// seconds ago, lifts protection for the whole castle.
 			while (enumerator.MoveNext())
 			{
 				if (!enumerator.Current.UserEntity.TryGetComponent<User>(out var user))
@@ -79,7 +79,7 @@ public static class OfflineGuard
 						return false;
 					}
 				}
-				if (Settings.MaxAllyCacheAge.Value != -1 && user_time > DateTime.Now.AddSeconds(-Settings.MaxAllyCacheAge.Value))
+				else if (Settings.MaxAllyCacheAge.Value != -1 && user_time > DateTime.Now.AddSeconds(-Settings.MaxAllyCacheAge.Value))
 				{
 					return false;
 				}

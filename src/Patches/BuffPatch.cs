@@ -2,7 +2,6 @@ using CrimsonRaidGuard.Services;
 using CrimsonRaidGuard.Structs;
 using HarmonyLib;
 using ProjectM;
-using ProjectM.CastleBuilding;
 using ProjectM.Network;
 using Stunlock.Core;
 using Unity.Collections;
@@ -32,14 +31,13 @@ static class BuffPatch
                 if (!entities[i].Has<PrefabGUID>()) continue;
 
                 PrefabGUID prefab = entities[i].Read<PrefabGUID>();
-                // Entering a siege golem protects it from everyone but the clan of the castle it
-                // stands on, or its own user's clan off any castle.
+                // Entering a siege golem protects it from everyone but its own user's clan. Once the
+                // entry protection is over, the castle it hits next names its defenders.
                 if (prefab == Prefabs.AB_Shapeshift_Golem_T02_Buff && Settings.GolemGuard.Value
                     && entities[i].TryGetComponent(out Buff golemBuff) && golemBuff.Target.TryGetComponent(out PlayerCharacter golem))
                 {
-                    var defender = EntityUtil.IsInBase(golemBuff.Target, out var territory, out _, false)
-                        ? territory.Read<CastleTerritory>().CastleHeart.Read<UserOwner>().Owner._Entity : golem.UserEntity;
-                    GolemService.ProtectGolem(entities[i], defender, Settings.GolemEntryProtection.Value);
+                    GolemService.ProtectGolem(entities[i], golem.UserEntity, Settings.GolemEntryProtection.Value);
+                    Core.StartCoroutine(GolemService.EndEntryProtection(entities[i], Settings.GolemEntryProtection.Value));
                 }
                 if (!Settings.SafeLogout.Value) continue;
                 // Getting inside a coffin starts the safe-logout countdown. Buffs whose target is

@@ -2,9 +2,11 @@ using Unity.Entities;
 using VAMP.Utilities;
 using ProjectM;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using VAMP;
 using System.Linq;
+using UnityEngine;
 using ProjectM.Network;
 using static CrimsonRaidGuard.Services.RaidService;
 
@@ -35,6 +37,16 @@ namespace CrimsonRaidGuard.Services
             {
                 golemTrackStruct.protectionUntil = DateTime.Now.AddSeconds(length);
             }
+        }
+
+        /// <summary>
+        /// After the entry protection's seconds, forgets the golem, so that its next castle hit
+        /// captures that castle's defenders.
+        /// </summary>
+        public static IEnumerator EndEntryProtection(Entity entity, int length)
+        {
+            yield return new WaitForSeconds(length);
+            TempProtectedGolems.RemoveAll(x => x.entity == entity);
         }
 
         /// <summary>

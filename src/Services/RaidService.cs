@@ -24,6 +24,7 @@ public static class RaidService
     {
         public ActiveList Defenders;
         public List<ActiveList> Raiders = new List<ActiveList>();
+        public int AllowedRaidParties;
         public Coroutine Timer;
         public IEnumerable<ActiveList> Teams => Raiders.Prepend(Defenders);
     }
@@ -83,11 +84,12 @@ public static class RaidService
 
     /// <summary>
     /// The owner's clan defends and the attacker's clan raids, each list founded by that user.
-    /// The raid's timer then runs once a second until the raid ends.
+    /// The shard handicap is fixed for the raid here. The raid's timer then runs once a second
+    /// until the raid ends.
     /// </summary>
     public static void StartRaid(Entity castleHeart, Entity owner, Entity attacker)
     {
-        var raid = new Raid { Defenders = NewTeam(owner) };
+        var raid = new Raid { Defenders = NewTeam(owner), AllowedRaidParties = AllowedRaidParties(castleHeart) };
         raid.Raiders.Add(NewTeam(attacker));
         Participants[castleHeart] = raid;
         raid.Timer = Core.StartCoroutine(RaidTimer(castleHeart));
@@ -123,7 +125,7 @@ public static class RaidService
     /// <summary>
     /// A user already in the raid stays. One whose clan or ally has a raider party joins it. Else a
     /// new party is founded only while shard handicaps allow more parties against the defenders'
-    /// shards. Returns whether the user is in the raid afterwards.
+    /// shards at the raid's start. Returns whether the user is in the raid afterwards.
     /// </summary>
     public static bool TryAddNewRaiderParty(Entity castleHeart, Entity user)
     {
@@ -135,7 +137,7 @@ public static class RaidService
         {
             party.Add(user, Core.EntityManager);
         }
-        else if (ShardHandicaps.Value && raid.Raiders.Count < AllowedRaidParties(castleHeart))
+        else if (ShardHandicaps.Value && raid.Raiders.Count < raid.AllowedRaidParties)
         {
             raid.Raiders.Add(NewTeam(user));
         }
@@ -230,8 +232,9 @@ public static class RaidService
         ProtectedRaidGolems.TryGetValue(golemBuff, out var until) && until.CompareTo(DateTime.Now) > 0;
 
     /// <summary>
-    /// Once a second: players on the plot join or are treated as intruders, participants off the
-    /// plot leave unless LockParticipants is on, and the raid ends once no raider is on the plot.
+    /// Once a second while RaidGuard is on: players on the plot join or are treated as intruders,
+    /// participants off the plot leave unless LockParticipants is on, and the raid ends once no
+    /// raider is on the plot.
     /// </summary>
     private static IEnumerator RaidTimer(Entity castleHeart)
     {
@@ -239,6 +242,7 @@ public static class RaidService
         {
             yield return new WaitForSeconds(1);
             if (!Participants.TryGetValue(castleHeart, out var raid)) yield break;
+            if (!RaidGuard.Value) continue;
 
             foreach (var player in PlayerService.GetOnlinePlayers())
             {

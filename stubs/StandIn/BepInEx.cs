@@ -101,7 +101,7 @@ namespace BepInEx.Configuration
 
     /// <summary>
     /// A .cfg file of [Section] headers, "## description" lines and "Key = value" lines. Values the
-    /// file holds for keys not bound yet are kept, and written back on save.
+    /// file holds for keys not bound yet are kept, and written back on save, sections sorted by name.
     /// </summary>
     public class ConfigFile
     {
@@ -176,7 +176,7 @@ namespace BepInEx.Configuration
         {
             var all = entries.Select(e => (e.Section, e.Key, e.Description, e.Text)).Concat(held).ToList();
             using var writer = new StreamWriter(path, false);
-            foreach (var section in all.Select(e => e.Section).Distinct())
+            foreach (var section in all.Select(e => e.Section).Distinct().OrderBy(section => section, StringComparer.Ordinal))
             {
                 writer.WriteLine($"[{section}]");
                 writer.WriteLine();
