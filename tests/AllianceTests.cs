@@ -23,11 +23,11 @@ public class AllianceTests
             move Bo north
             golem Bo
             hitwall Bo Al 100
-            wait 1.1
+            wait 2
             say Cy .raid members
             hit Cy Al 1
             """;
-        var server = new Server();
+        using var server = new Server();
         server.Start("[Alliance]\nFriendlyFireWorld = false\n", Alliance);
         server.Send(actions);
         var output = server.Stop();
@@ -59,7 +59,7 @@ public class AllianceTests
             hitwall Cy Al 10
             hitwall Bo Al 10
             """, "", Alliance);
-        Assert.Equal(new[] { "health 100 -> 100", "health 100 -> 100", "health 100 -> 90" }, Server.Hits(output, ""));
+        Assert.Equal(new[] { "health 100 -> 100", "health 100 -> 100", "health 100 -> 90" }, new[] { "Mo", "Cy", "Bo" }.SelectMany(name => Server.Hits(output, name)));
     }
 
     [Fact]
@@ -77,11 +77,11 @@ public class AllianceTests
             golem Bo
             hitwall Bo Al 100
             move Cy north
-            wait 1.1
+            wait 2
             move Dee north
             join Mo red
             move Mo north
-            wait 1.1
+            wait 2
             say Al .raid members
             """;
         const string cfg = "[Alliance]\nLimitAssists = true\nAllianceAssists = 2\n";
@@ -116,15 +116,15 @@ public class AllianceTests
     public void RaidLog_GoesToTheLoggingPluginsRecordWhenLoaded()
     {
         const string breach = "join Al red\njoin Bo blue\ncastle Al north\nmove Bo north\ngolem Bo\nhitwall Bo Al 100";
-        var server = new Server();
-        server.Start("", "CrimsonLog");
-        server.Send(breach);
-        server.Stop();
-        var record = File.ReadAllText(Path.Combine(server.Dir, "CrimsonLog", "RaidGuard", "raids.log"));
+        using var logged = new Server();
+        logged.Start("", "CrimsonLog");
+        logged.Send(breach);
+        logged.Stop();
+        var record = File.ReadAllText(Path.Combine(logged.Dir, "CrimsonLog", "RaidGuard", "raids.log"));
         Assert.Contains("Raid started on Al's castle by Bo.", record);
-        Assert.DoesNotContain("Raid started", File.ReadAllText(Path.Combine(server.Dir, "BepInEx", "LogOutput.log")));
+        Assert.DoesNotContain("Raid started", File.ReadAllText(Path.Combine(logged.Dir, "BepInEx", "LogOutput.log")));
 
-        server = new Server();
+        using var server = new Server();
         server.Start();
         server.Send(breach);
         server.Stop();

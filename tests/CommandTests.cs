@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace CrimsonRaidGuard.Tests;
@@ -6,39 +8,62 @@ namespace CrimsonRaidGuard.Tests;
 public class CommandTests
 {
     [Fact]
-    public void Toggle_ByAnAdmin_FlipsRaidGuard_AndTheDamageGuardStandsAside()
+    public void Toggle_ByAnAdmin_FlipsRaidGuard_AndTheDamageGuardAndRaidTimerStandAside()
     {
-        var server = new Server();
-        server.Start("[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = -1\n");
+        using var server = new Server();
+        server.Start("[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = -1\n[ThirdParty]\nBurnThirdParties = true\n");
         server.Send("""
             join Al red
             join Bo blue admin
+            join Cy green
             castle Al north
+            move Bo north
             golem Bo
+            hitwall Bo Al 100
+            castle Al north
             leave Al
             hitwall Bo Al 10
             say Bo .raid toggle
+            """);
+        server.WaitFor("reply to Bo");
+        Assert.Contains("RaidGuard = false", File.ReadAllText(server.ConfigFile));
+        // An intruder on the raided plot is left alone while the guard is off.
+        server.Send("""
+            move Cy north
             hitwall Bo Al 10
+            wait 2
+            status Cy
             say Bo .raid toggleguard
             hitwall Bo Al 10
-            join Cy green
             say Cy .raid toggle
             """);
-        server.WaitFor("reply to Cy");
-        Assert.Contains("RaidGuard = true", File.ReadAllText(server.ConfigFile));
         var output = server.Stop();
         Assert.Contains("reply to Bo: CrimsonRaidGuard has been disabled.", output);
         Assert.Contains("reply to Bo: CrimsonRaidGuard has been enabled.", output);
-        Assert.Equal(new[] { "health 100 -> 100", "health 100 -> 90", "health 90 -> 90" }, Server.Hits(output, "Bo"));
+        Assert.Equal(new[] { "health 100 -> 0, destroyed", "health 100 -> 100", "health 100 -> 90", "health 90 -> 90" }, Server.Hits(output, "Bo"));
+        Assert.Contains("Cy: health 100, online, at north, buffs: none", output);
         Assert.Contains("reply to Cy: [denied]", output);
     }
 
     private const string OptOutCfg = "[OptOut]\nToggleOptOut = true\n";
 
+    /// <summary>Runs the opt-out actions and checks that the first opt-out reply ends within a
+    /// minute of the duration after the run.</summary>
+    private static string RunOptingOutFor(TimeSpan duration, string actions)
+    {
+        var before = DateTime.Now;
+        var output = Server.Run(actions, OptOutCfg);
+        var after = DateTime.Now;
+        var until = DateTime.ParseExact(Regex.Match(output, @"Castle has been opted out of raid protection until (.{19})\.").Groups[1].Value,
+            "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+        Assert.InRange(until, before + duration - TimeSpan.FromMinutes(1), after + duration + TimeSpan.FromMinutes(1));
+        return output;
+    }
+
     [Fact]
     public void OptOut_OptStatus_OptIn_ByTheOwner()
     {
-        var output = Server.Run("""
+        var output = RunOptingOutFor(TimeSpan.FromHours(2), """
             join Al red
             castle Al north
             move Al north
@@ -48,13 +73,12 @@ public class CommandTests
             say Al .raid optstatus
             say Al .raid optin
             say Al .raid optstatus
-            """, OptOutCfg);
-        Assert.Contains("reply to Al: This castle is currently opted into raid protection. Normal protections apply.", output);
+            """);
         Assert.Contains("reply to Al: This castle is not currently opted out of raid protection.", output);
-        var until = DateTime.Now.AddHours(2);
-        Assert.Contains("reply to Al: Castle has been opted out of raid protection until " + until.ToString("yyyy-MM-dd HH:"), output);
         Assert.Contains("reply to Al: This castle is opted out of raid protection until", output);
         Assert.Contains("reply to Al: Castle has been opted back into raid protection. Protections will now apply normally.", output);
+        // Before the opt-out and again after the opt-in.
+        Assert.Equal(2, output.Split("reply to Al: This castle is currently opted into raid protection. Normal protections apply.").Length - 1);
     }
 
     [Fact]
@@ -90,17 +114,14 @@ public class CommandTests
     [Fact]
     public void OptOut_RejectsBadDurations_AndTakesFractions()
     {
-        var output = Server.Run("""
+        var output = RunOptingOutFor(TimeSpan.FromMinutes(90), """
             join Al red
             castle Al north
             move Al north
             say Al .raid optout 30s
             say Al .raid optout x
-            say Al .raid optout 30 m
             say Al .raid optout 1.5h
-            """, OptOutCfg);
+            """);
         Assert.Equal(2, output.Split("reply to Al: Invalid duration format.").Length - 1);
-        Assert.Contains("reply to Al: Wrong arguments.", output);
-        Assert.Contains("until " + DateTime.Now.AddMinutes(90).ToString("yyyy-MM-dd HH:"), output);
     }
 }

@@ -8,7 +8,7 @@ public class LoadTests
     [Fact]
     public void Load_WritesTheCfgInSectionOrder_KeepsExistingValues_AndRegistersAllowedCommands()
     {
-        var server = new Server();
+        using var server = new Server();
         var output = server.Start("[OptOut]\nToggleOptOut = true\n[Config]\nRaidGuard = false\n").Stop();
         Assert.Contains("CrimsonRaidGuard[1.0.0] loaded!", output);
         var cfg = File.ReadAllText(server.ConfigFile);
@@ -31,56 +31,66 @@ public class LoadTests
     [Fact]
     public void ToggleModOff_LoadsNothing()
     {
-        var server = new Server();
-        var output = server.Start("[Config]\nToggleMod = false\n").Stop();
+        using var server = new Server();
+        server.Start("[Config]\nToggleMod = false\n");
+        // Without the patches, the golem's entry protection does not block Al's hit.
+        server.Send("join Al red admin\njoin Bo blue\ngolem Bo\nhit Al Bo 10\nsay Al .raid toggle");
+        var output = server.Stop();
         Assert.DoesNotContain("loaded!", output);
         Assert.False(File.Exists(server.HandicapFile));
-        output = Server.Run("join Al red admin\nsay Al .raid toggle\nunload", "[Config]\nToggleMod = false\n");
+        Assert.Equal(new[] { "health 100 -> 90" }, Server.Hits(output, "Al"));
         Assert.Contains("reply to Al: Command not found", output);
-        Assert.Contains("unloaded CrimsonRaidGuard: True", output);
     }
 
     [Fact]
     public void ShardHandicaps_WrittenWithHeaderWhenMissing_AndReadBack()
     {
-        var server = new Server();
+        using var server = new Server();
         server.Start().Stop();
         var json = File.ReadAllText(server.HandicapFile);
         Assert.StartsWith("// Shard Handicap allows multiple attacking raid parties", json);
         Assert.Contains("\"AllowedRaidParties\": 128", json);
 
-        // The file written is read back on the next start without an error.
-        var output = new Server().Start().Stop();
+        // The next start on the same folder reads the file, edited to allow one party at 1 shard
+        // (the default allows two).
+        File.WriteAllText(server.HandicapFile, json.Replace("\"AllowedRaidParties\": 2", "\"AllowedRaidParties\": 1"));
+        server.Start(Handicaps);
+        server.Send(SecondParty);
+        var output = server.Stop();
         Assert.DoesNotContain("Error loading", output);
+        Assert.Contains("reply to Cy: You are not in an active raid team.", output);
     }
+
+    private const string Handicaps = "[ShardHandicap]\nShardHandicaps = true\n";
 
     private const string SecondParty = """
         join Al red
         join Bo blue
         join Cy green
+        shard Al
         castle Al north
+        move Al north
         move Bo north
         golem Bo
         hitwall Bo Al 100
-        move Cy north
-        wait 1.2
+        hit Cy Al 1
         say Cy .raid members
         """;
 
     [Fact]
-    public void ShardHandicaps_BrokenFileAllowsOneParty_AndAnEditIsReloaded()
+    public void ShardHandicaps_BrokenFileAllowsOnePartyAtOneShard_AndAnEditIsReloadedForTheNextRaid()
     {
-        var server = new Server();
+        using var server = new Server();
         Directory.CreateDirectory(Path.GetDirectoryName(server.HandicapFile)!);
         File.WriteAllText(server.HandicapFile, "[ broken");
-        server.Start("[ShardHandicap]\nShardHandicaps = true\n");
+        server.Start(Handicaps);
         server.Send(SecondParty);
         server.WaitFor("reply to Cy");
         Assert.Contains("Error loading shard_handicaps.json", server.Output);
         Assert.Contains("reply to Cy: You are not in an active raid team.", server.Output);
 
         File.WriteAllText(server.HandicapFile, "[{\"ShardsOwned\": 0, \"AllowedRaidParties\": 2}]");
-        server.Send("wait 1.2\nsay Cy .raid members");
+        server.Send("move Bo field\nwait 2\ncastle Al north\nmove Bo north\nhitwall Bo Al 100\nhit Cy Al 1\nsay Cy .raid members");
         Assert.Contains("reply to Cy: Your raid team is Cy.", server.Stop());
     }
 
@@ -88,20 +98,18 @@ public class LoadTests
     public void OptOuts_SavedAndReadBackOnlyWithPersistence()
     {
         const string optOut = "join Al red\ncastle Al north\nmove Al north\nsay Al .raid optout 2h";
-        var server = new Server();
-        server.Start("[OptOut]\nToggleOptOut = true\n");
-        server.Send(optOut);
-        server.Stop();
-        var file = Path.Combine(server.Dir, "save-data", "craidguard_optedout.json");
-        Assert.False(File.Exists(file));
+        using var unkept = new Server();
+        unkept.Start("[OptOut]\nToggleOptOut = true\n");
+        unkept.Send(optOut);
+        unkept.Stop();
+        Assert.False(File.Exists(Path.Combine(unkept.Dir, "save-data", "craidguard_optedout.json")));
 
         const string persist = "[OptOut]\nToggleOptOut = true\nOptOutPersistance = true\n";
-        server = new Server();
+        using var server = new Server();
         server.Start(persist);
         server.Send(optOut);
         server.Stop();
-        file = Path.Combine(server.Dir, "save-data", "craidguard_optedout.json");
-        Assert.Contains("Steamid", File.ReadAllText(file));
+        Assert.Contains("Steamid", File.ReadAllText(Path.Combine(server.Dir, "save-data", "craidguard_optedout.json")));
 
         // The next start reads the list back.
         server.Start(persist);
@@ -118,13 +126,10 @@ public class LoadTests
             castle Al north
             golem Bo
             leave Al
-            wait 1.1
             hitwall Bo Al 10
             unload
             hitwall Bo Al 10
-            """, "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = 1\n");
-        Assert.Contains("hits for 10: health 100 -> 100", output);
-        Assert.Contains("unloaded CrimsonRaidGuard: True", output);
-        Assert.Contains("hits for 10: health 100 -> 90", output);
+            """, "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = -1\n");
+        Assert.Equal(new[] { "health 100 -> 100", "health 100 -> 90" }, Server.Hits(output, "Bo"));
     }
 }

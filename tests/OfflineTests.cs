@@ -20,7 +20,7 @@ public class OfflineTests
             say Al .raid safe
             coffin Al
             say Al .raid safestatus
-            wait 1.3
+            wait 2
             say Al .raid safe
             """, "[OfflineGuard]\nOfflineGuard = true\n[OptOut]\nSafeLogout = true\nTimeUntilSafe = 1\nAFKCancel = 0\n");
         Assert.Contains("reply to Al: You are not in a coffin. Offline protection is not active.", output);
@@ -36,11 +36,12 @@ public class OfflineTests
             hitwall Bo Al 10
             leave Al
             hitwall Bo Al 10
-            wait 1.1
+            wait 2
             hitwall Bo Al 10
             barrel Bo Al
             """, "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = 1\n");
-        Assert.Equal(new[] { "health 100 -> 90", "health 90 -> 80", "health 80 -> 80", "health 80 -> 80" }, Server.Hits(output, "Bo"));
+        Assert.Equal(new[] { "health 100 -> 90", "health 90 -> 80", "health 80 -> 80" }, Server.Hits(output, "Bo"));
+        Assert.Equal(new[] { "health 80 -> 80" }, Server.Hits(output, "Bo's barrel"));
         Assert.Single(output.Split("to Bo: <color=#def>[RaidGuard]</color> Al is offline and cannot be raided.").Skip(1));
     }
 
@@ -50,17 +51,17 @@ public class OfflineTests
         var output = Server.Run("join Mo red\n" + Castle + """
 
             leave Al
-            wait 1.1
+            wait 2
             hitwall Bo Al 10
             leave Mo
             hitwall Bo Al 10
-            wait 1.1
+            wait 2
             hitwall Bo Al 10
             join Al
             move Al north
             say Al .raid optout 1h
             leave Al
-            wait 1.1
+            wait 2
             hitwall Bo Al 10
             """, "[OfflineGuard]\nOfflineGuard = true\nFactorClanMembers = true\nTimeToVerifyOffline = 1\n[OptOut]\nToggleOptOut = true\n");
         Assert.Equal(new[] { "health 100 -> 90", "health 90 -> 80", "health 80 -> 80", "health 80 -> 70" }, Server.Hits(output, "Bo"));
@@ -78,14 +79,14 @@ public class OfflineTests
             hitwall Bo Al 100
             castle Al north
             leave Al
-            wait 1.1
             hitwall Bo Al 10
             barrel Bob Al
-            """, "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = 1\n");
-        Assert.Equal(new[] { "health 100 -> 0, destroyed", "health 100 -> 100", "health 100 -> 0, destroyed" }, Server.Hits(output, "Bo"));
+            """, "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = -1\n");
+        Assert.Equal(new[] { "health 100 -> 0, destroyed", "health 100 -> 100" }, Server.Hits(output, "Bo"));
+        Assert.Equal(new[] { "health 100 -> 0, destroyed" }, Server.Hits(output, "Bob's barrel"));
     }
 
-    private const string SafeCfg = "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = {0}\n[OptOut]\nSafeLogout = true\nTimeUntilSafe = 1\nAFKCancel = 1\n";
+    private const string SafeCfg = "[OfflineGuard]\nOfflineGuard = true\nTimeToVerifyOffline = {0}\nFactorClanMembers = {1}\n[OptOut]\nSafeLogout = true\nTimeUntilSafe = 1\nAFKCancel = 2\n";
 
     [Fact]
     public void SafeLogout_ProtectsAfterTheCountdown_LostWhenAfkOrOutOfTheCoffin()
@@ -93,25 +94,27 @@ public class OfflineTests
         var output = Server.Run(Castle + """
 
             coffin Al
-            wait 2.5
+            wait 4
             say Al .raid safe
             coffin Al
             uncoffin Al
-            wait 1.1
+            wait 2
             say Al .raid safe
             coffin Al
-            wait 1.3
+            wait 2
             leave Al
             hitwall Bo Al 10
-            """, string.Format(SafeCfg, 100));
+            """, string.Format(SafeCfg, 100, "true"));
         Assert.Equal(3, output.Split("to Al: You have 1 seconds until offline protection is active.").Length - 1);
         Assert.Equal(2, output.Split("to Al: Offline protection is now active.").Length - 1);
         Assert.Contains("to Al: You have lost offline protection for being AFK in coffin.", output);
         Assert.Equal(2, output.Split("reply to Al: You are not in a coffin.").Length - 1);
+        // Logged out safely, so neither the owner's nor the clan's TimeToVerifyOffline wait applies.
         Assert.Equal(new[] { "health 100 -> 100" }, Server.Hits(output, "Bo"));
+        Assert.Contains("to Bo: <color=#def>[RaidGuard]</color> Al is offline and cannot be raided.", output);
 
         // Logged in since the start and gone without a safe logout: no guard, even with no wait.
-        output = Server.Run(Castle + "\nleave Al\nhitwall Bo Al 10", string.Format(SafeCfg, -1));
+        output = Server.Run(Castle + "\nleave Al\nhitwall Bo Al 10", string.Format(SafeCfg, -1, "false"));
         Assert.Equal(new[] { "health 100 -> 90" }, Server.Hits(output, "Bo"));
     }
 }

@@ -146,16 +146,16 @@ public class RaidTests
     }
 
     [Fact]
-    public void Joining_ByDamage_AsANewPartyWithinTheShardHandicap()
+    public void Joining_ByDamage_AsANewPartyWithinTheShardHandicapAtTheRaidsStart()
     {
-        var output = Server.Run(Breach + """
+        // One shard at the breach allows two parties; a second shard during the raid changes nothing.
+        var output = Server.Run(Breach.Replace("golem Bo", "shard Al\ngolem Bo") + """
 
             shard Al
             join Cy green
             join Dan yellow
             hit Cy Al 10
             say Cy .raid members
-            hitwall Dan Al 1
             hit Dan Al 10
             say Dan .raid members
             """, "[ShardHandicap]\nShardHandicaps = true\n");
@@ -169,9 +169,8 @@ public class RaidTests
     [Fact]
     public void Joining_ByDamage_NeedsTheDefenderOnThePlot()
     {
-        var output = Server.Run(Breach + """
+        var output = Server.Run(Breach.Replace("golem Bo", "shard Al\ngolem Bo") + """
 
-            shard Al
             join Cy green
             move Al field
             hit Cy Al 10
@@ -189,20 +188,24 @@ public class RaidTests
     [Fact]
     public void Intruders_OnThePlotWarnedBurned_AndKilledAtTenHealthWhileBurning()
     {
-        var output = Server.Run(Breach + """
+        const string intrude = """
 
             join Cy green
             join Zed yellow
-            hit Zed Cy 90
             move Cy north
-            wait 1.2
+            wait 2
             status Cy
-            wait 1
+            hit Zed Cy 90
+            wait 2
             status Cy
-            """, "[ThirdParty]\nBurnThirdParties = true\nAutoKillIntruders = true\n");
+            """;
+        var output = Server.Run(Breach + intrude, "[ThirdParty]\nBurnThirdParties = true\nAutoKillIntruders = true\n");
         Assert.Contains("to Cy: <color=#def>[RaidGuard]</color> You are intruding on an active raid!", output);
-        Assert.Contains("Cy: health 10, online, at north, buffs: Debuff_Burn Debuff_AntiHeal", output);
+        Assert.Contains("Cy: health 100, online, at north, buffs: Debuff_Burn Debuff_AntiHeal", output);
         Assert.Contains("Cy: health 0", output);
+
+        output = Server.Run(Breach + intrude, "[ThirdParty]\nAutoKillIntruders = true\n");
+        Assert.Contains("Cy: health 10, online, at north, buffs: none", output);
     }
 
     [Fact]
@@ -212,14 +215,13 @@ public class RaidTests
 
             move Mo north
             move Al field
-            wait 1.2
+            wait 2
             say Al .raid members
             say Mo .raid members
             leave Mo
-            join Mo
             say Mo .raid members
             move Bo field
-            wait 1.2
+            wait 2
             say Bo .raid members
             """;
         var locked = Server.Run("join Mo red\n" + Breach + leave);

@@ -5,9 +5,9 @@ namespace CrimsonRaidGuard.Tests;
 
 /// <summary>
 /// One run of the stand-in server with the plugin loaded, in a server folder of its own, fed
-/// actions on its standard input.
+/// actions on its standard input. Disposing it deletes the server folder.
 /// </summary>
-public sealed class Server
+public sealed class Server : IDisposable
 {
     private static readonly string Root = FindRoot();
     private static readonly string Configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar)))!;
@@ -21,7 +21,8 @@ public sealed class Server
     /// <summary>Runs the actions to the end of input and returns all that the server printed.</summary>
     public static string Run(string actions, string cfg = "", params string[] plugins)
     {
-        var server = new Server().Start(cfg, plugins);
+        using var server = new Server();
+        server.Start(cfg, plugins);
         server.Send(actions);
         return server.Stop();
     }
@@ -66,9 +67,11 @@ public sealed class Server
         return Output;
     }
 
-    /// <summary>The health changes of the hits by the players whose names start so, in order.</summary>
+    public void Dispose() => Directory.Delete(Dir, true);
+
+    /// <summary>The health changes of the hits by the player (or "NAME's barrel") so named, in order.</summary>
     public static string[] Hits(string output, string name) =>
-        output.Split('\n').Where(l => l.StartsWith(name) && l.Contains(" hits for ")).Select(l => l.Substring(l.IndexOf("health"))).ToArray();
+        output.Split('\n').Where(l => l.StartsWith(name + " hits for ")).Select(l => l.Substring(l.IndexOf("health"))).ToArray();
 
     private static string FindRoot()
     {
