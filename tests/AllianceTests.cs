@@ -93,6 +93,10 @@ public class AllianceTests
         output = Server.Run(actions, cfg + "LockClanPriority = true\n", Alliance);
         Assert.Contains("reply to Al: Your raid team is Al, Mo.", output);
         Assert.DoesNotContain("to Mo: <color=#def>[RaidGuard]</color> You are intruding", output);
+
+        // An alliance plugin whose API does not resolve: its entries stay unbound, and Mo still joins.
+        output = Server.Run(actions, cfg, typeof(AllianceWithoutApi).Assembly.Location);
+        Assert.Contains("reply to Al: Your raid team is Al, Mo.", output);
     }
 
     [Fact]
@@ -130,4 +134,11 @@ public class AllianceTests
         server.Stop();
         Assert.Contains("Raid started on Al's castle by Bo.", File.ReadAllText(Path.Combine(server.Dir, "BepInEx", "LogOutput.log")));
     }
+}
+
+/// <summary>An alliance plugin whose assembly holds no CrimsonAlliance.API type.</summary>
+[BepInEx.BepInPlugin("CrimsonAlliance", "CrimsonAlliance", "0.1.0")]
+public class AllianceWithoutApi : BepInEx.Unity.IL2CPP.BasePlugin
+{
+    public override void Load() { }
 }

@@ -38,7 +38,7 @@ public sealed class Server : IDisposable
         info.ArgumentList.Add(Dir);
         info.ArgumentList.Add(Path.Combine(Root, "src", "bin", Configuration, "net6.0", "CrimsonRaidGuard.dll"));
         foreach (var plugin in plugins)
-            info.ArgumentList.Add(Path.Combine(Root, "stubs", plugin, "bin", Configuration, "net6.0", plugin + ".dll"));
+            info.ArgumentList.Add(plugin.EndsWith(".dll") ? plugin : Path.Combine(Root, "stubs", plugin, "bin", Configuration, "net6.0", plugin + ".dll"));
         process = Process.Start(info)!;
         process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();

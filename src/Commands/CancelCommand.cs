@@ -46,6 +46,7 @@ internal static class CancelCommand
                 ctx.Reply("Raid Guard canceled. Protections have been lifted.");
                 return;
             }
+            ctx.Reply("You do not own this castle.");
         }
         else
         {

@@ -67,8 +67,6 @@ internal static class StatChangeSystemPatch
                 statChangeEntities.Dispose();
             }
         }
-
-        statChangeEntities.Dispose();
     }
 
     /// <summary>

@@ -22,10 +22,10 @@ namespace CrimsonRaidGuard.Structs
         #region Alliance Support
 
         /// <summary>
-        /// This tracks whether the alliance plugin is present, not whether the alliance entries
-        /// were bound.
+        /// True when the alliance plugin is present and its API type resolves, that is, when the
+        /// alliance entries below were bound.
         /// </summary>
-        public static bool Alliances => Plugin.UsingAlliance;
+        public static bool Alliances => Plugin.UsingAlliance && Plugin.AllianceAPI != null;
         public static ConfigEntry<bool> LimitAssists { get; private set; }
         public static ConfigEntry<bool> FriendlyFireRaid { get; private set; }
         public static ConfigEntry<bool> FriendlyFireWorld { get; private set; }

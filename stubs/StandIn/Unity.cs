@@ -128,7 +128,12 @@ namespace Unity.Collections
         public bool IsCreated => items != null;
         public int Length => items.Length;
         public T this[int index] => items[index];
-        public void Dispose() => items = null;
+        /// <summary>As in the engine, disposing an array that is already disposed throws.</summary>
+        public void Dispose()
+        {
+            if (items == null) throw new ObjectDisposedException(nameof(NativeArray<T>));
+            items = null;
+        }
         IEnumerator<T> IEnumerable<T>.GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
