@@ -51,7 +51,7 @@ public static class OfflineGuard
 		// A clan entity that no longer exists is treated as no clan, so the ally loop is skipped.
 		var entity = Core.EntityManager.Exists(target.ClanEntity._Entity) ? target.ClanEntity._Entity : Entity.Null;
 
-		if (Settings.FactorAllies.Value && !entity.Equals(Entity.Null))
+		if (Settings.FactorClanMembers.Value && !entity.Equals(Entity.Null))
 		{
 			var buffer = target.ClanEntity._Entity.ReadBuffer<SyncToUserBuffer>();
 			var enumerator = buffer.GetEnumerator();
@@ -79,7 +79,7 @@ public static class OfflineGuard
 						return false;
 					}
 				}
-				else if (Settings.MaxAllyCacheAge.Value != -1 && user_time > DateTime.Now.AddSeconds(-Settings.MaxAllyCacheAge.Value))
+				else if (Settings.TimeToVerifyOffline.Value != -1 && user_time > DateTime.Now.AddSeconds(-Settings.TimeToVerifyOffline.Value))
 				{
 					return false;
 				}
@@ -102,11 +102,11 @@ public static class OfflineGuard
 				valid = false;
 			}
 		}
-		else if (Settings.MaxAllyCacheAge.Value != -1)
+		else if (Settings.TimeToVerifyOffline.Value != -1)
         {
-            // Example: with MaxAllyCacheAge 300, the owner must have been gone more than 300
+            // Example: with TimeToVerifyOffline 300, the owner must have been gone more than 300
             // seconds. A value of -1 skips this wait.
-            if (time > DateTime.Now.AddSeconds(-Settings.MaxAllyCacheAge.Value))
+            if (time > DateTime.Now.AddSeconds(-Settings.TimeToVerifyOffline.Value))
             {
                 valid = false;
             }

@@ -275,11 +275,11 @@ internal static class StatChangeSystemPatch
         if (!ultimateOwner.TryGetComponent(out PlayerCharacter sourceCharacter))
             return false;
 
-        // A detected third-party hit returns true even when BlockOutsideDamage is off. That skips
+        // A detected third-party hit returns true even when BlockThirdPartyDamage is off. That skips
         // the alliance check and lets the damage land.
         if (HandleThirdPartyDamage(targetCharacter, sourceCharacter))
         {
-            if (Settings.BlockOutsideDamage.Value)
+            if (Settings.BlockThirdPartyDamage.Value)
             {
                 BlockDamage(eventEntity, originalEvent);
             }
@@ -333,9 +333,9 @@ internal static class StatChangeSystemPatch
         {
             if (isThirdParty)
             {
-                // The last argument is true only when AutoKillOutsiders is on and the source
+                // The last argument is true only when AutoKillInterference is on and the source
                 // character's Health is 10 or less.
-                if (sourceCharacter.UserEntity.Read<User>().LocalCharacter._Entity.Has<Health>() && sourceCharacter.UserEntity.Read<User>().LocalCharacter._Entity.Read<Health>().Value <= 10 && Settings.AutoKillOutsiders.Value)
+                if (sourceCharacter.UserEntity.Read<User>().LocalCharacter._Entity.Has<Health>() && sourceCharacter.UserEntity.Read<User>().LocalCharacter._Entity.Read<Health>().Value <= 10 && Settings.AutoKillInterference.Value)
                 {
                     RaidService.ApplyDebuff(sourceCharacter.UserEntity.Read<User>().LocalCharacter._Entity,
                         sourceCharacter.UserEntity, true,

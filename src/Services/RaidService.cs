@@ -190,7 +190,7 @@ public static class RaidService
         }
 
         var targetCharacter = target.Read<User>().LocalCharacter._Entity;
-        return !(targetCharacter.HasBuff(Prefabs.Debuff_Burn) && HuntBurnedAttackers.Value);
+        return !(targetCharacter.HasBuff(Prefabs.Debuff_Burn) && KillBurned.Value);
     }
 
     /// <summary>
@@ -202,7 +202,7 @@ public static class RaidService
         {
             ChatUtil.SystemSendUser(user.Read<User>(), message);
         }
-        if (BurnOutsideAttackers.Value)
+        if (BurnThirdParties.Value)
         {
             foreach (var debuff in new[] { Prefabs.Debuff_Burn, Prefabs.Debuff_AntiHeal })
             {
@@ -282,7 +282,7 @@ public static class RaidService
         if (IsInRaidCheck(player.User, castleHeart)) return;
 
         var character = player.User.Read<User>().LocalCharacter._Entity;
-        bool kill = AutoKillRats.Value && character.HasBuff(Prefabs.Debuff_Burn) && character.Read<Health>().Value <= 10;
+        bool kill = AutoKillIntruders.Value && character.HasBuff(Prefabs.Debuff_Burn) && character.Read<Health>().Value <= 10;
         ApplyDebuff(character, player.User, true, "<color=#def>[RaidGuard]</color> You are intruding on an active raid!", kill);
     }
 

@@ -34,11 +34,11 @@ namespace CrimsonRaidGuard.Structs
 
         #endregion
 
-        public static ConfigEntry<bool> BlockOutsideDamage { get; private set; }
-        public static ConfigEntry<bool> BurnOutsideAttackers { get; private set; }
-        public static ConfigEntry<bool> HuntBurnedAttackers { get; private set; }
-        public static ConfigEntry<bool> AutoKillRats { get; private set; }
-        public static ConfigEntry<bool> AutoKillOutsiders { get; private set; }
+        public static ConfigEntry<bool> BlockThirdPartyDamage { get; private set; }
+        public static ConfigEntry<bool> BurnThirdParties { get; private set; }
+        public static ConfigEntry<bool> KillBurned { get; private set; }
+        public static ConfigEntry<bool> AutoKillIntruders { get; private set; }
+        public static ConfigEntry<bool> AutoKillInterference { get; private set; }
         public static ConfigEntry<bool> ProtectionOffPlot { get; private set; }
         public static ConfigEntry<bool> GolemGuard { get; private set; }
         public static ConfigEntry<int> GolemEntryProtection { get; private set; }
@@ -46,8 +46,8 @@ namespace CrimsonRaidGuard.Structs
         public static ConfigEntry<int> GolemHitBreachedProtection { get; private set; }
 
         public static ConfigEntry<bool> OfflineGuard { get; private set; }
-        public static ConfigEntry<bool> FactorAllies { get; private set; }
-        public static ConfigEntry<int> MaxAllyCacheAge { get; private set; }
+        public static ConfigEntry<bool> FactorClanMembers { get; private set; }
+        public static ConfigEntry<int> TimeToVerifyOffline { get; private set; }
         public static ConfigEntry<int> ExpireOfflineGuard { get; private set; }
 
         public static ConfigEntry<bool> ShardHandicaps { get; private set; }
@@ -95,11 +95,11 @@ namespace CrimsonRaidGuard.Structs
             RaidGuard = InitConfigEntry(OrderedSections[0], "RaidGuard", true, "Enable or disable the prevention of raid interference (only territory clan members and raiding clan members are allowed in territory for duration of the raid once breach by raiders is detected).");
             LockParticipants = InitConfigEntry(OrderedSections[0], "LockParticipants", true, "If this is true, leaving the territory will not remove clan or ally members from the raid, meaning rotation of alliance members is not allowed.");
 
-            BlockOutsideDamage = InitConfigEntry(OrderedSections[1], "BlockThirdPartyDamage", true, "If set to true, third parties and raid participants are unable to hurt each other.");
-            BurnOutsideAttackers = InitConfigEntry(OrderedSections[1], "BurnThirdParties", false, "If set to true, applies the burn and anti-heal debuffs to third parties.");
-            HuntBurnedAttackers = InitConfigEntry(OrderedSections[1], "KillBurned", false, "If set to true, burning third parties or intruders can be killed by active raid participants.");
-            AutoKillRats = InitConfigEntry(OrderedSections[1], "AutoKillIntruders", false, "If this is true, if third parties are burning on plot they will automatically die at 10 or less hp.");
-            AutoKillOutsiders = InitConfigEntry(OrderedSections[1], "AutoKillInterference", false, "If this is true, third parties will automatically die at 10 or less hp when attacking raid participants.");
+            BlockThirdPartyDamage = InitConfigEntry(OrderedSections[1], "BlockThirdPartyDamage", true, "If set to true, third parties and raid participants are unable to hurt each other.");
+            BurnThirdParties = InitConfigEntry(OrderedSections[1], "BurnThirdParties", false, "If set to true, applies the burn and anti-heal debuffs to third parties.");
+            KillBurned = InitConfigEntry(OrderedSections[1], "KillBurned", false, "If set to true, burning third parties or intruders can be killed by active raid participants.");
+            AutoKillIntruders = InitConfigEntry(OrderedSections[1], "AutoKillIntruders", false, "If this is true, if third parties are burning on plot they will automatically die at 10 or less hp.");
+            AutoKillInterference = InitConfigEntry(OrderedSections[1], "AutoKillInterference", false, "If this is true, third parties will automatically die at 10 or less hp when attacking raid participants.");
             ProtectionOffPlot = InitConfigEntry(OrderedSections[1], "ProtectionOffPlot", false, "If this is true, raid participants will be protected from damage off plot.");
 
             GolemGuard = InitConfigEntry(OrderedSections[2], "GolemGuard", true, "Enable or disable the protections granted to golems off-plot from a raid.");
@@ -108,9 +108,9 @@ namespace CrimsonRaidGuard.Structs
             GolemHitBreachedProtection = InitConfigEntry(OrderedSections[2], "GolemHitBreachedProtection", 30, "Time of protection given per hit of a castle (post-breach) from third party attacks.");
 
             OfflineGuard = InitConfigEntry(OrderedSections[3], "OfflineGuard", false, "Enable or disable the protections for offline raids.");
-            FactorAllies = InitConfigEntry(OrderedSections[3], "FactorClanMembers", false, "Should clan members being online be considered for offline check of a raid.");
+            FactorClanMembers = InitConfigEntry(OrderedSections[3], "FactorClanMembers", false, "Should clan members being online be considered for offline check of a raid.");
             // Measured in seconds. The default is 300 s, or 5 minutes.
-            MaxAllyCacheAge = InitConfigEntry(OrderedSections[3], "TimeToVerifyOffline", 300, "Set this for the amount of time (in seconds) since logging off to be considered \"offline\". Stops players from logging off when being breached.");
+            TimeToVerifyOffline = InitConfigEntry(OrderedSections[3], "TimeToVerifyOffline", 300, "Set this for the amount of time (in seconds) since logging off to be considered \"offline\". Stops players from logging off when being breached.");
             // Measured in minutes, unlike the line above. The default 2880 is 48 hours.
             ExpireOfflineGuard = InitConfigEntry(OrderedSections[3], "ExpireOfflineGuard", 2880, "The amount of time (in minutes) since last login until offline guard will cease to protect the castle.");
 
