@@ -50,10 +50,8 @@ internal static class CancelCommand
         }
         else
         {
-            var castleOwner = ctx.User;
-
             // A caller with no castle and no clan can never qualify through the leader path.
-            if (castleOwner.ClanEntity._Entity.Equals(Entity.Null))
+            if (ctx.User.ClanEntity._Entity.Equals(Entity.Null))
             {
                 ctx.Reply("You do not own this castle.");
                 return;
@@ -61,7 +59,7 @@ internal static class CancelCommand
 
             var ownerEntity = castleHeart.Read<ProjectM.UserOwner>().Owner._Entity;
             // Leader rights apply only when the castle's owner is in the caller's own clan.
-            if (ClanService.IsClanLeader(ctx.User) && ownerEntity.TryGetComponent<User>(out var ownerUser) && ownerUser.ClanEntity._Entity.Equals(castleOwner.ClanEntity._Entity))
+            if (ClanService.IsClanLeader(ctx.User) && ownerEntity.TryGetComponent<User>(out var ownerUser) && ownerUser.ClanEntity._Entity.Equals(ctx.User.ClanEntity._Entity))
             {
                 RaidService.CancelRaid(castleHeart);
                 ctx.Reply("Raid Guard canceled. Protections have been lifted.");

@@ -46,9 +46,8 @@ internal static class OptCommands
         }
         else
         {
-            var castleOwner = ctx.User;
             var ownerEntity = castleHeart.Read<ProjectM.UserOwner>().Owner._Entity;
-            if (!castleOwner.ClanEntity._Entity.Equals(Entity.Null) && ClanService.IsClanLeader(ctx.User) && ownerEntity.TryGetComponent<User>(out var ownerUser) && ownerUser.ClanEntity._Entity.Equals(castleOwner.ClanEntity._Entity))
+            if (!ctx.User.ClanEntity._Entity.Equals(Entity.Null) && ClanService.IsClanLeader(ctx.User) && ownerEntity.TryGetComponent<User>(out var ownerUser) && ownerUser.ClanEntity._Entity.Equals(ctx.User.ClanEntity._Entity))
             {
                 hasOwnership = true;
             }
@@ -115,9 +114,8 @@ internal static class OptCommands
         }
         else
         {
-            var castleOwner = ctx.User;
             var ownerEntity = castleHeart.Read<ProjectM.UserOwner>().Owner._Entity;
-            if (!castleOwner.ClanEntity._Entity.Equals(Entity.Null) && ClanService.IsClanLeader(ctx.User) && ownerEntity.TryGetComponent<User>(out var ownerUser) && ownerUser.ClanEntity._Entity.Equals(castleOwner.ClanEntity._Entity))
+            if (!ctx.User.ClanEntity._Entity.Equals(Entity.Null) && ClanService.IsClanLeader(ctx.User) && ownerEntity.TryGetComponent<User>(out var ownerUser) && ownerUser.ClanEntity._Entity.Equals(ctx.User.ClanEntity._Entity))
             {
                 hasOwnership = true;
             }

@@ -49,21 +49,21 @@ internal static class RaidCommands
         if (string.IsNullOrEmpty(playerName)) {
             // Participants is keyed by castle heart. Each key's UserOwner gives the defending
             // owner listed below.
-            var dict = RaidService.Participants;
-            if (dict.Count == 0) {
+            var participants = RaidService.Participants;
+            if (participants.Count == 0) {
                 ctx.Reply("No active raids.");
                 return;
             }
             
-            var string1 = "\nDefending Owners under Raid:\n";
+            var message = "\nDefending Owners under Raid:\n";
 
-            foreach (var obj in dict) {
-                var user = obj.Key.Read<ProjectM.UserOwner>().Owner._Entity.Read<User>();
+            foreach (var raid in participants) {
+                var user = raid.Key.Read<ProjectM.UserOwner>().Owner._Entity.Read<User>();
 
-                string1 += user.CharacterName.Value + "\n";
+                message += user.CharacterName.Value + "\n";
             }
             
-            ctx.Reply(string1);
+            ctx.Reply(message);
             return;
         }
 
@@ -77,25 +77,25 @@ internal static class RaidCommands
         // either side of the raid can be named.
         if (RaidService.GetBothTeams(player.User, out List<Entity> defenders, out List<Entity> attackers))
         {
-            var string1 = "\nAttackers:\n";
+            var message = "\nAttackers:\n";
 
-            foreach (var att in attackers)
+            foreach (var attacker in attackers)
             {
-                var attUser = att.Read<User>();
+                var attackerUser = attacker.Read<User>();
                 
-                string1 += attUser.CharacterName.Value + "\n";
+                message += attackerUser.CharacterName.Value + "\n";
             }
             
-            string1 += "\nDefenders:\n";
+            message += "\nDefenders:\n";
 
-            foreach (var dev in defenders)
+            foreach (var defender in defenders)
             {
-                var deUser = dev.Read<User>();
+                var defenderUser = defender.Read<User>();
                 
-                string1 += deUser.CharacterName.Value + "\n";
+                message += defenderUser.CharacterName.Value + "\n";
             }
 
-            ctx.Reply(string1);
+            ctx.Reply(message);
         }
         else
         {

@@ -36,13 +36,13 @@ public static class AllianceGuard
             return false;
 
         var targetClan = targetTeam.ClanGuid;
-        var AttackerClan = sourceTeam.ClanGuid;
-        if (targetClan == AttackerClan)
+        var attackerClan = sourceTeam.ClanGuid;
+        if (targetClan == attackerClan)
             return false;
         
         // Reached through reflection. A missing API, a missing method or a result that is not a
         // bool all count as not allied.
-        if ((Plugin.AllianceAPI?.GetMethod("AreAllied")?.Invoke(null, new object[] { targetClan, AttackerClan }) as bool?)
+        if ((Plugin.AllianceAPI?.GetMethod("AreAllied")?.Invoke(null, new object[] { targetClan, attackerClan }) as bool?)
                 .GetValueOrDefault())
         {
             // Check if either player is in a raid
@@ -94,13 +94,13 @@ public static class AllianceGuard
             return false;        
         
         var targetClan = clanTeam.ClanGuid;
-        var AttackerClan = sourceTeam.ClanGuid;
+        var attackerClan = sourceTeam.ClanGuid;
         
         // Unlike Handle, the attacker's own clan counts as a breach to block.
-        if (targetClan == AttackerClan)
+        if (targetClan == attackerClan)
             return true;
         
-        if ((Plugin.AllianceAPI?.GetMethod("AreAllied")?.Invoke(null, new object[] { targetClan, AttackerClan }) as bool?)
+        if ((Plugin.AllianceAPI?.GetMethod("AreAllied")?.Invoke(null, new object[] { targetClan, attackerClan }) as bool?)
                 .GetValueOrDefault())
         {
             return true;

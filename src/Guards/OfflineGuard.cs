@@ -34,26 +34,26 @@ public static class OfflineGuard
 		{
 			return false;
 		}
-		if (!castleHeartEntity.TryGetComponent<ProjectM.UserOwner>(out var source))
+		if (!castleHeartEntity.TryGetComponent<ProjectM.UserOwner>(out var userOwner))
 		{
 			return false;
 		}
-		if (!source.Owner._Entity.TryGetComponent<User>(out var target))
-		{
-			return false;
-		}
-		
-		if (OptOutService.IsOptedOut(target.PlatformId))
+		if (!userOwner.Owner._Entity.TryGetComponent<User>(out var owner))
 		{
 			return false;
 		}
 		
-		// A clan entity that no longer exists is treated as no clan, so the ally loop is skipped.
-		var entity = Core.EntityManager.Exists(target.ClanEntity._Entity) ? target.ClanEntity._Entity : Entity.Null;
+		if (OptOutService.IsOptedOut(owner.PlatformId))
+		{
+			return false;
+		}
+		
+		// A clan entity that no longer exists is treated as no clan, so the clan-member loop is skipped.
+		var clanEntity = Core.EntityManager.Exists(owner.ClanEntity._Entity) ? owner.ClanEntity._Entity : Entity.Null;
 
-		if (Settings.FactorClanMembers.Value && !entity.Equals(Entity.Null))
+		if (Settings.FactorClanMembers.Value && !clanEntity.Equals(Entity.Null))
 		{
-			var buffer = target.ClanEntity._Entity.ReadBuffer<SyncToUserBuffer>();
+			var buffer = owner.ClanEntity._Entity.ReadBuffer<SyncToUserBuffer>();
 			var enumerator = buffer.GetEnumerator();
 			
 
@@ -70,34 +70,34 @@ public static class OfflineGuard
 					return false;
 				}
 
-				DateTime user_time = DateTime.FromBinary(user.TimeLastConnected).ToLocalTime();
+				DateTime userTime = DateTime.FromBinary(user.TimeLastConnected).ToLocalTime();
 				
 				if (Settings.SafeLogout.Value) 
 				{
-					if (user_time.CompareTo(Plugin.ServerBootTime) > 0 && !SafeLogout.IsSafe(user.PlatformId)) 
+					if (userTime.CompareTo(Plugin.ServerBootTime) > 0 && !SafeLogout.IsSafe(user.PlatformId)) 
 					{
 						return false;
 					}
 				}
-				else if (Settings.TimeToVerifyOffline.Value != -1 && user_time > DateTime.Now.AddSeconds(-Settings.TimeToVerifyOffline.Value))
+				else if (Settings.TimeToVerifyOffline.Value != -1 && userTime > DateTime.Now.AddSeconds(-Settings.TimeToVerifyOffline.Value))
 				{
 					return false;
 				}
 			}
 		}
 
-		if (target.IsConnected && !SafeLogout.IsSafe(target.PlatformId))
+		if (owner.IsConnected && !SafeLogout.IsSafe(owner.PlatformId))
 		{
 			return false;
 		}
 
-		DateTime time = DateTime.FromBinary(target.TimeLastConnected).ToLocalTime();
+		DateTime time = DateTime.FromBinary(owner.TimeLastConnected).ToLocalTime();
 		bool valid = true;
 
 		// Once server restarts safe logout will not work so we must check first and run once (bool = true) else set as (bool = false)
 		if (Settings.SafeLogout.Value && time.CompareTo(Plugin.ServerBootTime) > 0) 
 		{
-			if (!SafeLogout.IsSafe(target.PlatformId))
+			if (!SafeLogout.IsSafe(owner.PlatformId))
 			{
 				valid = false;
 			}
@@ -127,7 +127,7 @@ public static class OfflineGuard
 		if (attacker.Exists()){
 			if (!warnings.Any(x => x.entity == attacker)){
 				warnings.Add(new Warning(attacker));
-				ChatUtil.SystemSendUser(attacker.Read<User>(), $"<color=#def>[RaidGuard]</color> {target.CharacterName} is offline and cannot be raided.");
+				ChatUtil.SystemSendUser(attacker.Read<User>(), $"<color=#def>[RaidGuard]</color> {owner.CharacterName} is offline and cannot be raided.");
 			}
 			else
 			{
@@ -137,7 +137,7 @@ public static class OfflineGuard
 				// seconds.
 				if ((DateTime.Now - warning.lastMessage).TotalSeconds > 10)
 				{
-					ChatUtil.SystemSendUser(attacker.Read<User>(), $"<color=#def>[RaidGuard]</color> {target.CharacterName} is offline and cannot be raided.");
+					ChatUtil.SystemSendUser(attacker.Read<User>(), $"<color=#def>[RaidGuard]</color> {owner.CharacterName} is offline and cannot be raided.");
 					warning.lastMessage = DateTime.Now;
 				}
 			}

@@ -34,12 +34,12 @@ public static class VampireDownedHook
         if (!VampireDownedServerEventSystem.TryFindRootOwner(entity, 1, VAMP.Core.Server.EntityManager, out var owner))
             return;
         
-        var userEntity = owner.Read<PlayerCharacter>().UserEntity.Read<User>().LocalCharacter._Entity; 
+        var character = owner.Read<PlayerCharacter>().UserEntity.Read<User>().LocalCharacter._Entity; 
         // Only the buff with this fixed prefab is destroyed from the owner's character. Nothing
         // happens if the character does not have it.
-        if (VAMP.Core.ServerGameManager.TryGetBuff(userEntity, new PrefabGUID(853298599).ToIdentifier(), out Entity entity2))
+        if (VAMP.Core.ServerGameManager.TryGetBuff(character, new PrefabGUID(853298599).ToIdentifier(), out Entity buffEntity))
         {
-            DestroyUtility.Destroy(VAMP.Core.EntityManager, entity2);
+            DestroyUtility.Destroy(VAMP.Core.EntityManager, buffEntity);
         }
     }
 }

@@ -23,19 +23,19 @@ namespace CrimsonRaidGuard.Services
             // Calling again for a golem already tracked resets its deadline to now plus length
             // instead of adding time. Example: length 15 at 12:00:00 gives 12:00:15, and a hit at
             // 12:00:10 moves it to 12:00:25.
-            GolemTrack golemTrackStruct = TempProtectedGolems.FirstOrDefault(x => x.entity == entity);
-            if (golemTrackStruct == null)
+            GolemTrack golemTrack = TempProtectedGolems.FirstOrDefault(x => x.entity == entity);
+            if (golemTrack == null)
             {
-                golemTrackStruct = new();
-                golemTrackStruct.entity = entity;
-                golemTrackStruct.protectionUntil = DateTime.Now.AddSeconds(length);
+                golemTrack = new();
+                golemTrack.entity = entity;
+                golemTrack.protectionUntil = DateTime.Now.AddSeconds(length);
                 // Defenders are captured only on first protection. Later calls keep this list.
-                golemTrackStruct.defenders = GetEntities(heartOwner);
-                TempProtectedGolems.Add(golemTrackStruct);
+                golemTrack.defenders = GetEntities(heartOwner);
+                TempProtectedGolems.Add(golemTrack);
             }
             else
             {
-                golemTrackStruct.protectionUntil = DateTime.Now.AddSeconds(length);
+                golemTrack.protectionUntil = DateTime.Now.AddSeconds(length);
             }
         }
 
@@ -55,12 +55,12 @@ namespace CrimsonRaidGuard.Services
         /// </summary>
         public static bool IsProtected(Entity entity, Entity attacker)
         {
-            GolemTrack golemTrackStruct = TempProtectedGolems.FirstOrDefault(x => x.entity == entity);
-            if (golemTrackStruct != null)
+            GolemTrack golemTrack = TempProtectedGolems.FirstOrDefault(x => x.entity == entity);
+            if (golemTrack != null)
             {
-                if (golemTrackStruct.protectionUntil.CompareTo(DateTime.Now) > 0)
+                if (golemTrack.protectionUntil.CompareTo(DateTime.Now) > 0)
                 {
-                    if (golemTrackStruct.defenders.Contains(attacker))
+                    if (golemTrack.defenders.Contains(attacker))
                     {
                         return false;
                     }

@@ -137,7 +137,7 @@ namespace CrimsonRaidGuard.Structs
 
         private bool IsFirstEntityClanLeader()
         {
-            return Entities.First().TryGetComponent(out ClanRole clanRolePre) && clanRolePre.Value == ClanRoleEnum.Leader;
+            return Entities.First().TryGetComponent(out ClanRole clanRole) && clanRole.Value == ClanRoleEnum.Leader;
         }
 
         /// <summary>
@@ -168,8 +168,8 @@ namespace CrimsonRaidGuard.Structs
             // Every entry must have a User component.
             return string.Join(", ", Entities.Select(entity =>
             {
-                User userB = entity.Read<User>();
-                return userB.CharacterName.Value;
+                User user = entity.Read<User>();
+                return user.CharacterName.Value;
             }));
         }
     }
