@@ -13,7 +13,7 @@ namespace CrimsonRaidGuard.Commands;
 [CommandGroup("raid")]
 internal static class RaidCommands
 {
-    [Command("Members", null, null, "Displays list of players active in raid")]
+    [Command("Members", description: "Displays list of players active in raid")]
     public static void ListRaidTeam(ChatCommandContext ctx)
     {
         // Team entries are user entities, read as User below.
@@ -42,7 +42,7 @@ internal static class RaidCommands
     /// Admin only. With no name it lists every defending owner. With a name it shows both teams of
     /// that player's raid.
     /// </summary>
-    [Command("Check", null, null, null, null, true)]
+    [Command("Check", adminOnly: true)]
     public static void AdminCheck(ChatCommandContext ctx, string playerName = "")
     {
         // user wants all castle defending
@@ -106,7 +106,7 @@ internal static class RaidCommands
     /// <summary>
     /// Admin only, with shorthand "toggle". It flips the RaidGuard setting for the running server.
     /// </summary>
-    [Command("ToggleGuard", "toggle", null, "Allows toggling CrimsonRaidGuard on/off", null, true)]
+    [Command("ToggleGuard", "toggle", description: "Allows toggling CrimsonRaidGuard on/off", adminOnly: true)]
     public static void ToggleRaidGuard(ChatCommandContext ctx)
     {
         if (Structs.Settings.RaidGuard.Value)

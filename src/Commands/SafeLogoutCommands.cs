@@ -9,7 +9,7 @@ internal static class SafeLogoutCommands
     /// <summary>
     /// Tells the caller their own safe-logout state.
     /// </summary>
-    [Command("SafeStatus", "safe", null, "Shows your offline protection status")]
+    [Command("SafeStatus", "safe", description: "Shows your offline protection status")]
     public static void SafeStatus(ChatCommandContext ctx)
     {
         if (SafeLogout.IsSafe(ctx.User.PlatformId))

@@ -34,8 +34,7 @@ public static class GolemGuard
             return false;
         }
 
-        PlayerCharacter playerCharacter;
-        if (!golem.TryGetComponent(out playerCharacter))
+        if (!golem.TryGetComponent(out PlayerCharacter playerCharacter))
         {
             return false;
         }
@@ -68,15 +67,13 @@ public static class GolemGuard
             return false;
         
         Logger.Log("Handle Golem Protection - 0");
-        PlayerCharacter playerCharacter;
-        if (!spellSource.TryGetComponent(out playerCharacter))
+        if (!spellSource.TryGetComponent(out PlayerCharacter playerCharacter))
         {
             return false;
         }
         
         Logger.Log("Handle Golem Protection - 1");
-        PlayerCharacter owner;
-        if (!target.TryGetComponent(out owner))
+        if (!target.TryGetComponent(out PlayerCharacter owner))
         {
             return false;
         }

@@ -52,8 +52,7 @@ public static class TNTGuard
 	public static bool HandleBreach(Entity killerEntity, out Entity owner)
 	{
 		owner = Entity.Null;
-		PrefabGUID prefabGUID;
-		if (!killerEntity.TryGetComponent(out prefabGUID))
+		if (!killerEntity.TryGetComponent(out PrefabGUID prefabGUID))
 		{
 			return false;
 		}

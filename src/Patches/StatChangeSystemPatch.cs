@@ -27,8 +27,6 @@ namespace CrimsonRaidGuard.Patches;
 [HarmonyPatch(typeof(StatChangeSystem))]
 internal static class StatChangeSystemPatch
 {
-    private static List<Warning> warnings = new List<Warning>();
-    
     [HarmonyPatch(nameof(StatChangeSystem.OnUpdate))]
     private static void Prefix(StatChangeSystem __instance)
     {

@@ -97,11 +97,11 @@ namespace CrimsonRaidGuard.Structs
                     new ShardHandicap(5, 128),
                 };
 
-                Lazy<string> readMe = new Lazy<string>(() => "Shard Handicap allows multiple attacking raid parties to siege a castle based on " + Environment.NewLine +
+                string readMe = "Shard Handicap allows multiple attacking raid parties to siege a castle based on " + Environment.NewLine +
                     "the number of shards owned by the attacker." + Environment.NewLine +
                     "For example with default settings if you own 2 shards than up to 3 raid parties can attack the castle." + Environment.NewLine +
-                    "Note: Saved changes will immediately take effect for new raids, but will not affect existing raids. No server restart is required.");
-                File.WriteAllText(ShardHandicapFile, VAMP.Utilities.JsonUtil.SerializeWithComments(ShardHandicaps, readMe.Value, VAMP.Utilities.JsonUtil.PrettyJsonOptions));
+                    "Note: Saved changes will immediately take effect for new raids, but will not affect existing raids. No server restart is required.";
+                File.WriteAllText(ShardHandicapFile, VAMP.Utilities.JsonUtil.SerializeWithComments(ShardHandicaps, readMe, VAMP.Utilities.JsonUtil.PrettyJsonOptions));
             }
         }
     }

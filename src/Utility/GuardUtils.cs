@@ -31,8 +31,7 @@ namespace CrimsonRaidGuard.Utility
             {
                 return false;
             }
-            CastleHeartConnection castleHeartConnection;
-            if (attacked.TryGetComponent(out castleHeartConnection))
+            if (attacked.TryGetComponent(out CastleHeartConnection castleHeartConnection))
             {
                 if (castleHeartConnection.CastleHeartEntity._Entity.Equals(Entity.Null))
                 {
