@@ -2,7 +2,7 @@ using Xunit;
 
 namespace CrimsonRaidGuard.Tests;
 
-/// <summary>Jobs 18 to 20: the alliance rules, the downed hook and the raid log.</summary>
+/// <summary>The alliance rules, the downed hook and the raid log.</summary>
 public class AllianceTests
 {
     private const string Alliance = "CrimsonAlliance";

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CrimsonRaidGuard.Tests;
 
-/// <summary>Jobs 6 and 7: the guard toggle and the opt-out commands.</summary>
+/// <summary>The guard toggle and the opt-out commands.</summary>
 public class CommandTests
 {
     [Fact]

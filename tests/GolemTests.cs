@@ -2,7 +2,7 @@ using Xunit;
 
 namespace CrimsonRaidGuard.Tests;
 
-/// <summary>Job 17: the golem guard.</summary>
+/// <summary>The golem guard.</summary>
 public class GolemTests
 {
     private const string Cfg = "[ThirdParty]\nBlockThirdPartyDamage = false\n[GolemGuard]\nGolemEntryProtection = 1\nGolemHitAttackProtection = {0}\nGolemHitBreachedProtection = 3\n";

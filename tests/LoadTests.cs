@@ -2,7 +2,7 @@ using Xunit;
 
 namespace CrimsonRaidGuard.Tests;
 
-/// <summary>Jobs 1 to 3: load, core loaded, unload.</summary>
+/// <summary>Load, core loaded, unload.</summary>
 public class LoadTests
 {
     [Fact]

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace CrimsonRaidGuard.Tests;
 
-/// <summary>Jobs 9, 15 and 16: the safe-logout command, the offline guard and the safe logout.</summary>
+/// <summary>The safe-logout command, the offline guard and the safe logout.</summary>
 public class OfflineTests
 {
     private const string Castle = """

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace CrimsonRaidGuard.Tests;
 
-/// <summary>Jobs 4, 5, 7 (raid part), 8 and 10 to 14: raids and their teams.</summary>
+/// <summary>Raids and their teams: start, members, check, cancel, opt-out during a raid, third parties, joining, intruders, leaving.</summary>
 public class RaidTests
 {
     /// <summary>Al (red) owns north; Bo (blue) breaches it as a golem, both on the plot.</summary>
